@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using Microsoft.Win32.SafeHandles;
+namespace CopyTrailApp {
 internal class Motion : Control
 {
     internal struct BannerLayout
@@ -323,6 +324,7 @@ internal static class CopyBatch
         return result;
     }
 }
+}
 internal static class LocalStorage
 {
     private static readonly HashSet<int> LocalBuses = new HashSet<int>
@@ -506,6 +508,15 @@ internal static class LocalStorage
         if (!string.Equals(VolumeId(disk), volume, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Le disque de destination a changé.");
         return Destination(disk, relative);
+    }
+
+    /// <summary>
+    /// The \\?\ form lifts the classic path length limit. A path already in that form is returned
+    /// as it is.
+    /// </summary>
+    public static string ExtendedPath(string path)
+    {
+        return path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path : @"\\?\" + path;
     }
 
     public static bool Same(string first, string second)

@@ -68,3 +68,10 @@ public class SnapshotRecord
     public string Path, Volume, Base;
     public string[] Sources;
 }
+
+public class VolumeImageJob
+{
+    public string[] Sources;
+    public CopyDestination[] Targets;
+    public bool Incremental, ExistingOnly;
+}
