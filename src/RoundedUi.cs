@@ -1,11 +1,14 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 internal static class RoundedUi
 {
+    // Mono's Windows Forms has no Control.DeviceDpi: there every control draws at the screen's DPI.
+    private static readonly PropertyInfo DeviceDpi = typeof(Control).GetProperty("DeviceDpi");
     [DllImport("dwmapi.dll", PreserveSig = true)] private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
     /// <summary>
     /// Applied on every HandleCreated because a recreated handle loses the attribute. The returned
@@ -26,7 +29,7 @@ internal static class RoundedUi
     {
         Action resize = delegate {
             Rectangle bounds = control.ClientRectangle;
-            float diameter = Math.Min(radius * 2 * control.DeviceDpi / 96f, Math.Min(bounds.Width, bounds.Height));
+            float diameter = Math.Min(radius * 2 * Dpi(control) / 96f, Math.Min(bounds.Width, bounds.Height));
             Region next = null;
             if (diameter >= 2)
                 using (GraphicsPath path = SillageButton.Outline(bounds, diameter)) next = new Region(path);
@@ -38,5 +41,10 @@ internal static class RoundedUi
         control.SizeChanged += delegate { resize(); };
         control.Disposed += delegate { Region region = control.Region; if (region != null) region.Dispose(); };
         resize();
+    }
+    private static float Dpi(Control control)
+    {
+        if (DeviceDpi != null) return (int)DeviceDpi.GetValue(control);
+        using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) return screen.DpiX;
     }
 }
