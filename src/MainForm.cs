@@ -1,7 +1,10 @@
 using System;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -15,12 +18,17 @@ internal sealed class MainForm : Form
     internal readonly Settings settings;
     internal readonly Motion banner;
     internal readonly ListBox sources = List(), destinations = List(), report = List();
-    internal readonly SillageButton runButton;
+    internal readonly SillageButton runButton, pauseButton, stopButton;
     readonly string settingsPath;
     readonly Icon icon = Icon.ExtractAssociatedIcon(typeof(Program).Assembly.Location);
     readonly byte[] folderIcon;
     readonly System.Windows.Forms.Timer reminder = new System.Windows.Forms.Timer { Interval = 60000 };
+    readonly System.Windows.Forms.Timer imageTimer = new System.Windows.Forms.Timer { Interval = 250 };
     bool running;
+    string imageFolder;
+    CopyDestination[] imageTargets;
+    Process imageHelper;
+    int imageApplied;
 
     public MainForm() : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CopyTrail", "settings.xml")) { }
 
@@ -41,6 +49,9 @@ internal sealed class MainForm : Form
         RoundedUi.Window(this);
 
         runButton = Button("Lancer la sauvegarde", StartBackup, true);
+        pauseButton = Button("Pause", PauseImage);
+        stopButton = Button("Arrêter", delegate { File.Create(Path.Combine(imageFolder, "stop")).Dispose(); });
+        pauseButton.Visible = stopButton.Visible = false;
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
@@ -59,7 +70,7 @@ internal sealed class MainForm : Form
             Option("Reprendre l’image inachevée au démarrage", settings.AutoResumeVolumeImage, value => settings.AutoResumeVolumeImage = value));
         layout.Controls.Add(options, 0, 3);
         layout.SetColumnSpan(options, 2);
-        Control actions = Row(runButton);
+        Control actions = Row(runButton, pauseButton, stopButton);
         layout.Controls.Add(actions, 0, 4);
         layout.SetColumnSpan(actions, 2);
         layout.Controls.Add(report, 0, 5);
@@ -86,6 +97,8 @@ internal sealed class MainForm : Form
             reminder.Start();
         };
         reminder.Start();
+        imageTimer.Tick += delegate { FollowImage(); };
+        Shown += delegate { if (settings.AutoResumeVolumeImage) ResumeImage(); };
     }
 
     static ListBox List()
@@ -226,6 +239,11 @@ internal sealed class MainForm : Form
         if (targets.Length == 0) { Warn("Ajoutez au moins une destination."); return; }
         string[] chosen = settings.Sources.ToArray();
         SnapshotRecord[] completed = settings.Completed.ToArray();
+        if (settings.UseVolumeImage)
+        {
+            StartImage(new VolumeImageJob { Sources = chosen, Targets = targets, Incremental = settings.IncrementalVolumeImage });
+            return;
+        }
         bool incremental = settings.Incremental;
         CopyBatch.MarkPending(targets, DateTime.UtcNow.Ticks);
         Save();
@@ -276,6 +294,97 @@ internal sealed class MainForm : Form
         SetRunning(false);
         banner.Target = 100;
         ShowReport(result.Report);
+    }
+
+    /// <summary>
+    /// The job runs in the program's own executable, started elevated with the job folder's path as
+    /// its payload; a timer follows it through the folder's files.
+    /// </summary>
+    void StartImage(VolumeImageJob job)
+    {
+        CopyBatch.MarkPending(job.Targets, DateTime.UtcNow.Ticks, image: true);
+        if (job.Incremental)
+            foreach (CopyDestination target in job.Targets)
+            {
+                target.IncrementalImagePending = true;
+                target.PendingImageSources = job.Sources;
+            }
+        Save();
+        string folder = VolumeImage.WriteJob(job);
+        try
+        {
+            imageHelper = Process.Start(new ProcessStartInfo(typeof(Program).Assembly.Location,
+                "--image " + Convert.ToBase64String(Encoding.UTF8.GetBytes(folder))) { UseShellExecute = true, Verb = "runas" });
+        }
+        catch (Win32Exception fault)
+        {
+            VolumeImage.RemoveJob(folder);
+            Warn("La création d’image n’a pas démarré : " + fault.Message);
+            return;
+        }
+        imageFolder = folder;
+        imageTargets = job.Targets;
+        imageApplied = 0;
+        SetRunning(true);
+        pauseButton.Text = "Pause";
+        pauseButton.Visible = stopButton.Visible = true;
+        imageTimer.Start();
+    }
+
+    /// <summary>
+    /// Destinations whose incremental image is owed and still on their disk resume as one job that
+    /// only updates existing images.
+    /// </summary>
+    void ResumeImage()
+    {
+        CopyDestination[] owed = CopyBatch.Configured(settings).Where(target => target.IncrementalImagePending &&
+            target.PendingImageSources != null && LocalStorage.FindDestinationVolume(target.Disk, target.Volume) is string disk &&
+            VolumeImage.HasIncrementalImage(disk, target.Folder, target.PendingImageSources)).ToArray();
+        if (owed.Length > 0)
+            StartImage(new VolumeImageJob { Sources = owed[0].PendingImageSources, Targets = owed, Incremental = true, ExistingOnly = true });
+    }
+
+    void PauseImage(object sender, EventArgs e)
+    {
+        string pause = Path.Combine(imageFolder, "pause");
+        if (File.Exists(pause)) File.Delete(pause);
+        else File.Create(pause).Dispose();
+        pauseButton.Text = File.Exists(pause) ? "Reprendre" : "Pause";
+    }
+
+    void FollowImage()
+    {
+        bool ended = imageHelper.HasExited;
+        if (VolumeImage.ReadProgress(imageFolder, out int index, out int percent, out bool paused, out string phase))
+        {
+            banner.Target = (index * 100 + Math.Max(0, percent)) / imageTargets.Length;
+            banner.ShowPercent = settings.ShowPercent && percent >= 0;
+            banner.Subtitle = paused ? phase + " · en pause" : phase;
+            ApplyImageStates(index);
+        }
+        if (!ended) return;
+        imageTimer.Stop();
+        imageHelper.Dispose();
+        ApplyImageStates(imageTargets.Length);
+        Report result = VolumeImage.ReadResult(imageFolder, imageTargets.Length);
+        VolumeImage.RemoveJob(imageFolder);
+        if (!result.Notes.Any(note => note.Error)) BackupReminder.Advance(settings, DateTime.UtcNow);
+        Save();
+        pauseButton.Visible = stopButton.Visible = false;
+        banner.ShowPercent = settings.ShowPercent;
+        SetRunning(false);
+        banner.Target = 100;
+        ShowReport(result);
+    }
+
+    /// <summary>Gives the state of each destination before the given index to the settings.</summary>
+    void ApplyImageStates(int upTo)
+    {
+        for (; imageApplied < upTo; imageApplied++)
+        {
+            DestinationResult outcome = VolumeImage.ReadDestination(imageFolder, imageApplied);
+            if (outcome != null && CopyBatch.ApplyState(settings.Destinations, outcome)) Save();
+        }
     }
 
     void ShowReport(Report shown)
