@@ -238,13 +238,13 @@ internal sealed class MainForm : Form
         if (settings.Sources.Count == 0) { Warn("Ajoutez au moins un dossier source."); return; }
         if (targets.Length == 0) { Warn("Ajoutez au moins une destination."); return; }
         string[] chosen = settings.Sources.ToArray();
-        SnapshotRecord[] completed = settings.Completed.ToArray();
         if (settings.UseVolumeImage)
         {
             StartImage(new VolumeImageJob { Sources = chosen, Targets = targets, Incremental = settings.IncrementalVolumeImage });
             return;
         }
         bool incremental = settings.Incremental;
+        SnapshotRecord[] completed = settings.Completed.ToArray();
         CopyBatch.MarkPending(targets, DateTime.UtcNow.Ticks);
         Save();
         SetRunning(true);
@@ -289,11 +289,17 @@ internal sealed class MainForm : Form
     void FinishBackup(CopyBatch.Result result)
     {
         settings.Completed.AddRange(result.Completed);
-        if (!result.Report.Notes.Any(note => note.Error)) BackupReminder.Advance(settings, DateTime.UtcNow);
+        EndRun(result.Report);
+    }
+
+    /// <summary>A run without error puts the reminder off; the banner ends full.</summary>
+    void EndRun(Report result)
+    {
+        if (!result.Notes.Any(note => note.Error)) BackupReminder.Advance(settings, DateTime.UtcNow);
         Save();
         SetRunning(false);
         banner.Target = 100;
-        ShowReport(result.Report);
+        ShowReport(result);
     }
 
     /// <summary>
@@ -368,13 +374,9 @@ internal sealed class MainForm : Form
         ApplyImageStates(imageTargets.Length);
         Report result = VolumeImage.ReadResult(imageFolder, imageTargets.Length);
         VolumeImage.RemoveJob(imageFolder);
-        if (!result.Notes.Any(note => note.Error)) BackupReminder.Advance(settings, DateTime.UtcNow);
-        Save();
         pauseButton.Visible = stopButton.Visible = false;
         banner.ShowPercent = settings.ShowPercent;
-        SetRunning(false);
-        banner.Target = 100;
-        ShowReport(result);
+        EndRun(result);
     }
 
     /// <summary>Gives the state of each destination before the given index to the settings.</summary>
