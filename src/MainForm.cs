@@ -165,7 +165,7 @@ internal sealed class MainForm : Form
     string ChooseFolder()
     {
         using (var dialog = new FolderBrowserDialog())
-            return dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
+            return dialog.ShowDialog(this) == DialogResult.OK && dialog.SelectedPath != "" ? dialog.SelectedPath : null;
     }
 
     void AddSource(object sender, EventArgs e)
@@ -363,7 +363,7 @@ internal sealed class MainForm : Form
         bool ended = imageHelper.HasExited;
         if (VolumeImage.ReadProgress(imageFolder, out int index, out int percent, out bool paused, out string phase))
         {
-            banner.Target = (index * 100 + Math.Max(0, percent)) / imageTargets.Length;
+            if (percent >= 0) banner.Target = (index * 100 + percent) / imageTargets.Length;
             banner.ShowPercent = settings.ShowPercent && percent >= 0;
             banner.Subtitle = paused ? phase + " · en pause" : phase;
             ApplyImageStates(index);
