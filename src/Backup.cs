@@ -298,8 +298,8 @@ class Backup
     }
 
     /// <summary>
-    /// Names are sorted in descending ordinal order. Within one prefix, the fixed-width DateFormat
-    /// makes this newest first. A folder with a marker matches only if the marker holds this
+    /// Names are sorted by the text after their prefix, newest first: the fixed-width DateFormat
+    /// sorts by date as ordinal text. A folder with a marker matches only if the marker holds this
     /// profile id. A folder without a marker matches only if a base record with the same volume and
     /// the same sources, in the same order, names it. Unreadable folders are ignored, and null
     /// means no match.
@@ -329,7 +329,12 @@ class Backup
                         LegacyPrefix + "*"
                     )
                 )
-                .OrderByDescending(path => Path.GetFileName(path), StringComparer.Ordinal)
+                .OrderByDescending(
+                    path => Path.GetFileName(path).Substring(
+                        Path.GetFileName(path).StartsWith(Prefix, StringComparison.OrdinalIgnoreCase) ? Prefix.Length : LegacyPrefix.Length
+                    ),
+                    StringComparer.Ordinal
+                )
         )
         {
             string child = Path.Combine(disk, Path.GetFileName(directory));

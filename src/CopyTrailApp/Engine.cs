@@ -75,9 +75,9 @@ class Backup {
   // Folders this profile created earlier, matched by volume and the exact source list in order,
   // ignoring case; used only when a folder carries no marker file.
   string profile=ProfileId(sources); var owned=new HashSet<string>(records.Where(record=>record.Base==null&&record.Volume==volume&&record.Sources!=null&&record.Sources.SequenceEqual(sources,StringComparer.OrdinalIgnoreCase)).Select(record=>Path.GetFileName(record.Path)),StringComparer.OrdinalIgnoreCase);
-  // Newest first: the date format sorts correctly as plain ordinal text, so the first match is the
-  // latest backup.
-  foreach(string candidate in Directory.EnumerateDirectories(disk,Prefix+"*").Concat(Directory.EnumerateDirectories(disk,LegacyPrefix+"*")).OrderByDescending(Path.GetFileName,StringComparer.Ordinal)) {
+  // Newest first: the date after either prefix sorts correctly as plain ordinal text, so the first
+  // match is the latest backup.
+  foreach(string candidate in Directory.EnumerateDirectories(disk,Prefix+"*").Concat(Directory.EnumerateDirectories(disk,LegacyPrefix+"*")).OrderByDescending(path=>Path.GetFileName(path).Substring(Path.GetFileName(path).StartsWith(Prefix,StringComparison.OrdinalIgnoreCase)?Prefix.Length:LegacyPrefix.Length),StringComparer.Ordinal)) {
    string leaf=Path.GetFileName(candidate);
    string prefix=leaf.StartsWith(Prefix,StringComparison.OrdinalIgnoreCase)?Prefix:LegacyPrefix;
    if(!leaf.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)||!DateTime.TryParseExact(leaf.Substring(prefix.Length),DateFormat,CultureInfo.InvariantCulture,DateTimeStyles.None,out DateTime _))continue;

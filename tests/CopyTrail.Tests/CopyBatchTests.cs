@@ -95,6 +95,21 @@ public class CopyBatchTests
     }
 
     [Fact]
+    public void UpdateFolderIsTheNewestBackupWhateverItsPrefix()
+    {
+        string disk = Path.Combine(Path.GetTempPath(), "copytrail-" + Guid.NewGuid().ToString("N"));
+        var records = new List<SnapshotRecord>();
+        foreach (string name in new[] { "Sillage 2025-01-01_00-00-00-000", "CopyTrail 2026-01-01_00-00-00-000" })
+        {
+            Directory.CreateDirectory(Path.Combine(disk, name));
+            records.Add(new SnapshotRecord { Path = Path.Combine(disk, name), Volume = "0000000A", Sources = new[] { @"D:\Docs" } });
+        }
+        string update = CopyTrailApp.Backup.FindUpdateFolder(disk, "0000000A", new[] { @"D:\Docs" }, records);
+        Directory.Delete(disk, true);
+        Assert.Equal("CopyTrail 2026-01-01_00-00-00-000", Path.GetFileName(update));
+    }
+
+    [Fact]
     public void ReminderIsDueFiveDaysAfterItIsSet()
     {
         var settings = new Settings();
