@@ -189,8 +189,10 @@ internal static class VolumeImage {
       // A direct read of a live volume is kept only if the size and write time match the values
       // taken just before the copy. A file changed in the meantime is reported instead of counted.
       if (live && (!TryFileData(input, out FindData now) || !SameFile(same, now))) { report.Skip(original, "Le fichier a changé pendant la lecture directe.", true); return; }
-      // MoveFileEx flags 9 mean replace existing plus write-through. When this fails, the
-      // temporary copy is deleted and the previous file stays.
+      // MoveFileEx flags 9 mean replace existing plus write-through. It cannot replace a read-only
+      // file, so the previous copy is set to normal first. When the move fails, the temporary copy
+      // is deleted and the previous file stays.
+      if (exists && (found.Attributes & 1) != 0) SetAttributes(Native(target), 0x80);
       if (incremental && !MoveFile(Native(output), Native(target), 9)) { report.Skip(original, "Remplacement impossible, copie précédente conservée : " + WindowsError(Marshal.GetLastWin32Error()), true); return; }
       report.Copied++; if (live_copy) report.CopiedViaBackupAccess++; if (exists) report.Updated++;
     } finally { if (incremental && GetAttributes(Native(output)) != uint.MaxValue) { SetAttributes(Native(output), 0x80); DeleteFile(Native(output)); } }
@@ -214,10 +216,10 @@ internal static class VolumeImage {
     }
   }
   /// <summary>
-  /// A single-quoted PowerShell literal does no expansion; an embedded quote is doubled, so D:\it's
-  /// becomes 'D:\it''s'.
+  /// A single-quoted PowerShell literal does no expansion; an embedded quote, straight or
+  /// typographic, is doubled, so D:\it's becomes 'D:\it''s'.
   /// </summary>
-  static string PsPath(string path) { return "'" + path.Replace("'", "''") + "'"; }
+  static string PsPath(string path) { return "'" + Regex.Replace(path, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'"; }
   /// <summary>
   /// The new disk is initialized and formatted only after it is confirmed to be this attached
   /// image, of the expected bus type, not a system or boot disk, and still RAW. On any failure the

@@ -112,7 +112,7 @@ public class VolumeImageTests
     }
 
     [Fact]
-    public void VolumeGuidPathsAndIncrementalNames()
+    public void VolumeGuidPathsIncrementalNamesAndQuotedImagePaths()
     {
         Assert.True(VolumeImage.IsVolumeGuidPath(@"\\?\Volume{0b2c4e6f-1a3b-4c5d-8e9f-0a1b2c3d4e5f}\"));
         Assert.False(VolumeImage.IsVolumeGuidPath(@"\\?\Volume{0b2c4e6f-1a3b-4c5d-8e9f-0a1b2c3d4e5f}"));
@@ -121,5 +121,6 @@ public class VolumeImageTests
         Assert.False(VolumeImage.IsVolumeGuidPath(null));
         // The profile id of D:\DOCS2 is "+truDfFO9AWjjKhz6aMjwEsRBo9vWsx/pcHN0Y+QNxA=".
         Assert.Equal("CopyTrail-Incrementiel--truDfFO9AWjjKhz6aMjwEsRBo9vWsx_pcHN0Y-QNxA", VolumeImage.IncrementalName(new[] { @"d:\Docs2" }));
+        Assert.StartsWith("$p='E:\\l\u2019\u2019été''s.vhdx';", VolumeImage.MountScript("E:\\l\u2019été's.vhdx"));
     }
 }
