@@ -169,7 +169,7 @@ internal static class VolumeImage {
     // deleting any leftover temporary file, so a read-only bit cannot block the delete.
     string output = incremental ? target.Substring(0, target.LastIndexOf('\\') + 1) + ".copytrail-" + Guid.NewGuid().ToString("N") + ".tmp" : target;
     try {
-      bool done; int error; bool live_copy = false;
+      bool done; int error; bool viaBackupAccess = false;
       if (progress == null) { done = CopyFile(Native(input), Native(output), null, IntPtr.Zero, IntPtr.Zero, 1); error = Marshal.GetLastWin32Error(); }
       else done = progress.Copy(input, output, size, out error);
       // Backup-mode reading is tried only after access denied (5), and never for direct live
@@ -181,7 +181,7 @@ internal static class VolumeImage {
         // The attributes kept here are the folder mask without the read-only bit.
         try { BackupAccess.CopyData(Native(input), Native(stage), progress == null ? (Action)null : () => progress.Check()); uint keep = source.Attributes & 0x2026;
           if (keep != 0 && !SetAttributes(Native(stage), keep)) throw new Win32Exception();
-          if (!MoveFile(Native(stage), Native(output), 8)) throw new Win32Exception(); done = true; if (progress != null) progress.Advance(size); live_copy = true; }
+          if (!MoveFile(Native(stage), Native(output), 8)) throw new Win32Exception(); done = true; if (progress != null) progress.Advance(size); viaBackupAccess = true; }
         catch (Win32Exception backupError) { error = backupError.NativeErrorCode; }
         catch (IOException exception) { report.Skip(original, "Lecture de sauvegarde échouée : " + exception.Message, true); return; }
         finally { DeleteFile(Native(stage)); } }
@@ -194,7 +194,7 @@ internal static class VolumeImage {
       // is deleted and the previous file stays.
       if (exists && (found.Attributes & 1) != 0) SetAttributes(Native(target), 0x80);
       if (incremental && !MoveFile(Native(output), Native(target), 9)) { report.Skip(original, "Remplacement impossible, copie précédente conservée : " + WindowsError(Marshal.GetLastWin32Error()), true); return; }
-      report.Copied++; if (live_copy) report.CopiedViaBackupAccess++; if (exists) report.Updated++;
+      report.Copied++; if (viaBackupAccess) report.CopiedViaBackupAccess++; if (exists) report.Updated++;
     } finally { if (incremental && GetAttributes(Native(output)) != uint.MaxValue) { SetAttributes(Native(output), 0x80); DeleteFile(Native(output)); } }
   }
 
@@ -325,7 +325,7 @@ try {
       if (stream.Length > 16L * 1024 * 1024) throw new IOException("La liste des sources est trop longue.");
       XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
       try { return (VolumeImageJob)new XmlSerializer(typeof(VolumeImageJob)).Deserialize(reader); }
-      finally { if (reader != null) ((IDisposable)reader).Dispose(); } }
+      finally { if (reader != null) reader.Dispose(); } }
   }
   internal static string SourceName(string source, bool directory, HashSet<string> names) {
     string root = Path.GetPathRoot(source), name = LocalStorage.Same(source, root) ? "Disque " + source[0] : Path.GetFileName(source.TrimEnd('\\'));
@@ -435,7 +435,7 @@ try {
           bool directory = (attributes & 0x10) != 0;
           // A single whole-drive folder copied into a new image fills the image root instead of a
           // named subfolder.
-          bool rootCopy = !incremental && sources.Length == 1 && directory != false && LocalStorage.Same(source, Path.GetPathRoot(source));
+          bool rootCopy = !incremental && sources.Length == 1 && directory && LocalStorage.Same(source, Path.GetPathRoot(source));
           string parentFolder = volume;
           // With several incremental sources, each goes under "Source N", where N is its position
           // in sources. The same source must keep its position for an update to find its earlier
@@ -522,7 +522,7 @@ try {
   static Report ReadReport(string path) { LocalStorage.CheckPath(path); using (FileStream stream = File.OpenRead(path)) {
       XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
       try { return (Report)new XmlSerializer(typeof(Report)).Deserialize(reader); }
-      finally { if (reader != null) ((IDisposable)reader).Dispose(); } } }
+      finally { if (reader != null) reader.Dispose(); } } }
   /// <summary>
   /// Only known job files are deleted. A non-recursive delete then leaves the folder if anything
   /// else remains.
@@ -622,10 +622,10 @@ try {
       // Exceptions cannot cross the native callback, so they are captured and rethrown after
       // CopyFileEx returns. Returning 1 cancels the copy. Bytes are clamped to the planned size so
       // a file that grew since planning cannot push progress past its share.
-      bool done = CopyFile(Native(input), Native(output), delegate (long length, long bytes, long sl, long sb, uint sn, uint reason,
-          IntPtr src, IntPtr dst, IntPtr data) {
+      bool done = CopyFile(Native(input), Native(output), delegate (long length, long bytes, long streamSize, long streamTransferred, uint stream, uint reason,
+          IntPtr source, IntPtr destination, IntPtr data) {
         try { stopped = !Wait(Math.Min(size, bytes), copying); } catch (Exception exception) { failure = exception; return 1; }
-        return stopped ? (uint)1 : (uint)0; }, IntPtr.Zero, IntPtr.Zero, 1);
+        return stopped ? 1u : 0u; }, IntPtr.Zero, IntPtr.Zero, 1);
       // Read right after CopyFileEx, before any other call can overwrite the last error.
       error = Marshal.GetLastWin32Error();
       if (failure != null) throw new IOException("Suivi de la copie indisponible.", failure);
