@@ -118,7 +118,7 @@ class Motion : Control
         using (Font percent = new Font("Consolas", 13 * scale, FontStyle.Bold, GraphicsUnit.Pixel))
         using (StringFormat format = (StringFormat)StringFormat.GenericTypographic.Clone())
         using (var accent = new SolidBrush(Color.FromArgb(241, 210, 255)))
-        using (var tealBrush = new SolidBrush(Color.FromArgb(251, 169, 136)))
+        using (var subtitleBrush = new SolidBrush(Color.FromArgb(251, 169, 136)))
         {
             BannerLayout layout = LayoutBanner(g, r.Size, title, subtitle, percent, ShowPercent);
             g.DrawString("CopyTrail", title, accent, layout.Title.Location, format);
@@ -126,7 +126,7 @@ class Motion : Control
             float versionY = layout.Title.Bottom - version.GetHeight(g) - 2 * scale;
             g.DrawString("V " + typeof(Motion).Assembly.GetName().Version.ToString(2),
                 version, accent, new PointF(versionX, versionY), format);
-            g.DrawString(Subtitle, subtitle, tealBrush,
+            g.DrawString(Subtitle, subtitle, subtitleBrush,
                 layout.Subtitle.Location, format);
             float creditX = layout.Subtitle.X + g.MeasureString(Subtitle, subtitle, PointF.Empty, format).Width + 7 * scale;
             FontFamily family = subtitle.FontFamily;
@@ -134,7 +134,7 @@ class Motion : Control
             // credit font down so its baseline meets the subtitle's.
             float baselineShift = family.GetCellAscent(subtitle.Style) / (float)family.GetEmHeight(subtitle.Style);
             float creditY = layout.Subtitle.Y + (subtitle.Size - credit.Size) * baselineShift;
-            g.DrawString("· Édité par DorleTia.com", credit, tealBrush,
+            g.DrawString("· Édité par DorleTia.com", credit, subtitleBrush,
                 new PointF(creditX, creditY), format);
             if (aboutLink != null)
             {
@@ -160,18 +160,18 @@ class Motion : Control
             using (var trackBrush = new SolidBrush(Color.FromArgb(75, 26, 13, 36)))
             using (GraphicsPath p = SillageButton.Outline(track, Math.Min(track.Height, track.Width)))
                 g.FillPath(trackBrush, p);
-            if ((Running || Target > 0))
+            if (Running || Target > 0)
             {
                 // Because the easing never reaches 100, anything above 99.85 is drawn as a full
                 // bar.
                 float width = track.Width * (shown > 99.85f ? 100 : shown) / 100;
                 if (width > 0)
                 {
-                    RectangleF trough = new RectangleF(track.X, track.Y, width, track.Height);
+                    RectangleF fill = new RectangleF(track.X, track.Y, width, track.Height);
                     // The gradient spans the whole track rather than the filled part, so colours
                     // stay put as the bar grows. Capping the radius by the fill width keeps a thin
                     // bar's outline valid.
-                    using (GraphicsPath p = SillageButton.Outline(trough, Math.Min(trough.Height, trough.Width)))
+                    using (GraphicsPath p = SillageButton.Outline(fill, Math.Min(fill.Height, fill.Width)))
                     using (var progress = new LinearGradientBrush(track,
                         Color.FromArgb(236, 111, 106), Color.FromArgb(255, 176, 112), 0f))
                     {
@@ -179,17 +179,17 @@ class Motion : Control
                         // Saved and restored so the clip limits only the pattern text.
                         GraphicsState clip = g.Save();
                         g.SetClip(p);
-                        using (var frivolous = new Font("Consolas", 8 * scale,
+                        using (var bits = new Font("Consolas", 8 * scale,
                             FontStyle.Bold, GraphicsUnit.Pixel))
                         using (var pattern = new SolidBrush(Color.FromArgb(165, 84, 31, 56)))
                         {
-                            float text = frivolous.GetHeight(g);
+                            float textHeight = bits.GetHeight(g);
                             // Starts one spacing left of the track so the left edge is covered for
                             // every patternPhase from 0 to 182.
                             for (float x = track.X - 182 + patternPhase; x < track.Right;
                                 x += 182)
-                                g.DrawString("01 001 1101 010 101001 01", frivolous,
-                                    pattern, x, track.Y + (track.Height - text) / 2);
+                                g.DrawString("01 001 1101 010 101001 01", bits,
+                                    pattern, x, track.Y + (track.Height - textHeight) / 2);
                         }
                         g.Restore(clip);
                     }

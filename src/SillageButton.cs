@@ -88,9 +88,9 @@ internal sealed class SillageButton : Button
         icon = Math.Min(icon, Height - 8);
         // This centres the icon in the body, and the +1 matches the body's 1-pixel inset. Example:
         // body 29 and icon 22 give top 4.
-        int left = 11, top2 = ((int)body.Height - icon) / 2 + 1;
-        if (Image == null) DrawGlyph(g, glyph, text, new RectangleF(left, top2, icon, icon));
-        else { g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(Image, new Rectangle(left, top2, icon, icon)); }
+        int left = 11, iconTop = ((int)body.Height - icon) / 2 + 1;
+        if (Image == null) DrawGlyph(g, glyph, text, new RectangleF(left, iconTop, icon, icon));
+        else { g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(Image, new Rectangle(left, iconTop, icon, icon)); }
         // The text starts 9 pixels after the icon and stops 9 before the right edge. Max(1, …)
         // keeps the width positive on narrow buttons.
         TextRenderer.DrawText(g, Text, Font, new Rectangle(left + icon + 9, 0, Math.Max(1, Width - left - icon - 18), Height), text,
@@ -197,7 +197,7 @@ internal sealed class SillageButton : Button
             {
                 // Keep circular/transport symbols inside the lavender tile instead of
                 // letting their round ends touch its edge.
-                g.TranslateTransform(3.3599997f, 3.8599997f); g.ScaleTransform(0.72f, 0.72f);
+                g.TranslateTransform(12 - 12 * 0.72f, 12.5f - 12 * 0.72f); g.ScaleTransform(0.72f, 0.72f);
             }
             color = C(255, 234, 215);
             using (var pen = new Pen(color, 1.85f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
