@@ -63,21 +63,21 @@ internal sealed class BackupAccess : IDisposable
             long written;
             // The source write time is read before copying, so it can be reapplied to the target.
             if (!GetFileTime(source, IntPtr.Zero, IntPtr.Zero, out written)) throw new Win32Exception();
-            using (FileStream input1 = new FileStream(source, FileAccess.Read))
-            using (FileStream output1 = new FileStream(target, FileAccess.Write))
+            using (FileStream sourceStream = new FileStream(source, FileAccess.Read))
+            using (FileStream targetStream = new FileStream(target, FileAccess.Write))
             {
                 byte[] buffer = new byte[1048576];
                 int count;
-                while ((count = input1.Read(buffer, 0, buffer.Length)) > 0)
+                while ((count = sourceStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     // Runs once per 1 MiB chunk, before each write. An exception from it stops the
                     // copy.
                     if (check != null) check();
-                    output1.Write(buffer, 0, count);
+                    targetStream.Write(buffer, 0, count);
                 }
                 // The data is flushed to disk before setting the time, so no later buffered write
                 // can change the stamp.
-                output1.Flush(true);
+                targetStream.Flush(true);
                 if (!SetFileTime(target, IntPtr.Zero, IntPtr.Zero, ref written)) throw new Win32Exception();
             }
         }
