@@ -278,8 +278,7 @@ class Backup
     }
 
     internal static bool SourceExcluded(string path) =>
-        (File.GetAttributes(path) & (FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint | FileAttributes.Offline)) !=
-        0;
+        (File.GetAttributes(path) & Excluded) != 0;
 
     /// <summary>
     /// Paths are upper-cased and joined with NUL before hashing, so case does not matter but order
@@ -718,9 +717,7 @@ class Backup
         if (!Space(current, 0))
             throw new OperationCanceledException();
         // The profile marker is written only for a new backup with no error notes.
-        bool markProfile =
-            updateFolder == null && !report.Notes.Any(note => note.Error);
-        if (markProfile)
+        if (updateFolder == null && !report.Notes.Any(note => note.Error))
         {
             string marker = Native(Path.Combine(current, ProfileMarker));
             File.WriteAllText(marker, ProfileId(sources));

@@ -208,8 +208,7 @@ internal static class CopyBatch
             // reordering.
             if (ordered[index] != null) ordered[index].Position = index + 1;
         }
-        var available = ordered.Where(target => target != null).ToList();
-        return available;
+        return ordered.Where(target => target != null).ToList();
     }
 
     internal static void LoadCopyStates(Settings settings)
